@@ -40,6 +40,8 @@ public class GameReceiver : MonoBehaviour
 // and a second device frame by frame.
 public static class Program
 {
+    public static readonly string[] UserDataKeys = { "playerId", "name", "money", "points", "license", "truck0", "truck1", "truck2", "house0", "house1" };
+
     // Builds the level with the script awake and its Start pending, as the engine leaves it.
     public static ParseConsultas LoadScene(string level)
     {
@@ -56,7 +58,7 @@ public static class Program
         return consultas;
     }
 
-    static ParseConsultas Run(string level)
+    public static ParseConsultas Run(string level)
     {
         Console.WriteLine("-- " + level);
         ParseConsultas consultas = LoadScene(level);
@@ -90,7 +92,7 @@ public static class Program
         menu.trigger = "create";
         Engine.RunFrames(20);
         ParseObject row = ParseObject.GetQuery("UserData").FindAsync().Result.Single();
-        foreach (string key in new[] { "playerId", "name", "money", "points", "license", "truck0", "truck1", "truck2", "house0", "house1" })
+        foreach (string key in UserDataKeys)
         {
             Console.WriteLine("UserData " + key + " = " + row[key]);
         }

@@ -51,9 +51,10 @@ namespace UnityEngine
             bool received = false;
             foreach (Component component in gameObject.components.ToList())
             {
-                if (Engine.Find(component, methodName) != null)
+                MethodInfo method = Engine.Find(component, methodName);
+                if (method != null)
                 {
-                    Engine.Call(component, methodName);
+                    method.Invoke(component, null);
                     received = true;
                 }
             }
@@ -131,9 +132,10 @@ namespace UnityEngine
                 time += FrameStep;
                 var waiting = running.ToList();
                 running.Clear();
-                foreach (Component component in pendingStarts.ToList())
+                var starting = pendingStarts.ToList();
+                pendingStarts.Clear();
+                foreach (Component component in starting)
                 {
-                    pendingStarts.Remove(component);
                     if (GameObject.scene.Contains(component.gameObject))
                     {
                         Call(component, "Start");

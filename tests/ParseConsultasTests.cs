@@ -10,8 +10,6 @@ using Xunit;
 
 public class ParseConsultasTests
 {
-    static readonly string[] Keys = { "playerId", "name", "money", "points", "license", "truck0", "truck1", "truck2", "house0", "house1" };
-
     public ParseConsultasTests()
     {
         ParseCloud.Offline = false;
@@ -19,14 +17,6 @@ public class ParseConsultasTests
         ParseCloud.Rows.Clear();
         PlayerPrefs.DeleteAll();
         GameReceiver.Messages.Clear();
-    }
-
-    static ParseConsultas Start(string level)
-    {
-        ParseConsultas consultas = Program.LoadScene(level);
-        consultas.ParseOn();
-        Engine.RunFrames(20);
-        return consultas;
     }
 
     static ParseUser SignUp()
@@ -40,9 +30,9 @@ public class ParseConsultasTests
     {
         ParseObject row = new ParseObject("UserData");
         object[] values = { playerId, "Ana", 900, 12, "LIC-1", 1234f, -1, 0, 1, -1 };
-        for (int i = 0; i < Keys.Length; i++)
+        for (int i = 0; i < Program.UserDataKeys.Length; i++)
         {
-            row[Keys[i]] = values[i];
+            row[Program.UserDataKeys[i]] = values[i];
         }
         row.SaveAsync();
     }
@@ -50,7 +40,7 @@ public class ParseConsultasTests
     static object[] SavedRow()
     {
         ParseObject row = ParseObject.GetQuery("UserData").FindAsync().Result.Single();
-        return Keys.Select(key => row[key]).ToArray();
+        return Program.UserDataKeys.Select(key => row[key]).ToArray();
     }
 
     static string Text(string name)
@@ -86,7 +76,7 @@ public class ParseConsultasTests
         Engine.RunFrames(20);
         Assert.False(PlayerPrefs.HasKey("ManualTruckQty"));
 
-        Start("SplashScreen");
+        Program.Run("SplashScreen");
         Assert.Equal(3, PlayerPrefs.GetInt("ManualTruckQty"));
     }
 
@@ -95,13 +85,13 @@ public class ParseConsultasTests
     {
         SaveRow(SignUp().ObjectId);
         PlayerPrefs.SetInt("ParseSavePendiente", 1);
-        Start("SplashScreen");
+        Program.Run("SplashScreen");
         Assert.False(PlayerPrefs.HasKey("money"));
         Assert.False(PlayerPrefs.HasKey("ParseGetPendiente"));
 
         PlayerPrefs.DeleteKey("ParseSavePendiente");
         PlayerPrefs.SetInt("health2", 80);
-        Start("SplashScreen");
+        Program.Run("SplashScreen");
         Assert.Equal(900, PlayerPrefs.GetInt("money"));
         Assert.Equal(12, PlayerPrefs.GetInt("points"));
         Assert.Equal("LIC-1", PlayerPrefs.GetString("license"));
@@ -132,7 +122,7 @@ public class ParseConsultasTests
         PlayerPrefs.SetInt("truck2buyed", 1);
         PlayerPrefs.SetFloat("truck2km", 75.5f);
         PlayerPrefs.SetInt("house1", 1);
-        Start("SplashScreen");
+        Program.Run("SplashScreen");
         Assert.Equal(new object[] { user.ObjectId, "Bea", 300, 7, "LIC-2", -1, -1, 75.5f, -1, 1 }, SavedRow());
         Assert.False(PlayerPrefs.HasKey("ParseGetPendiente"));
     }
@@ -140,17 +130,17 @@ public class ParseConsultasTests
     [Fact]
     public void MenuStartShowsTheIdAndSendsWhatIsPending()
     {
-        Start("Menu");
+        Program.Run("Menu");
         Assert.Equal("User Id: -", Text("LabelId"));
         Assert.Equal(new[] { "ListenerOpenParseSugestion" }, GameReceiver.Messages);
 
         PlayerPrefs.SetInt("ParseSugestion", 1);
-        Start("Menu");
+        Program.Run("Menu");
         Assert.Single(GameReceiver.Messages);
 
         ParseUser user = SignUp();
         PlayerPrefs.SetInt("ParseSavePendiente", 1);
-        Start("Menu");
+        Program.Run("Menu");
         Assert.Equal("User Id: " + user.ObjectId, Text("LabelId"));
         Assert.Equal(new[] { "ListenerOpenParseSugestion", "SaveToCloud" }, GameReceiver.Messages);
     }
@@ -163,7 +153,7 @@ public class ParseConsultasTests
         PlayerPrefs.SetInt("truck1buyed", 1);
         PlayerPrefs.SetFloat("truck1km", 250f);
         PlayerPrefs.SetInt("house0", 1);
-        ParseConsultas consultas = Start("Menu");
+        ParseConsultas consultas = Program.Run("Menu");
         Report(consultas, "LIC-3");
         PlayerPrefs.SetInt("ParseSavePendiente", 1);
         Trigger(consultas, "create");
@@ -178,7 +168,7 @@ public class ParseConsultasTests
         ParseUser user = SignUp();
         SaveRow(user.ObjectId);
         PlayerPrefs.SetString("PlayerName", "Ana");
-        ParseConsultas consultas = Start("Menu");
+        ParseConsultas consultas = Program.Run("Menu");
         Report(consultas, "LIC-4");
         Trigger(consultas, "update");
         Assert.Contains("ListenerOpenParseQuestion", GameReceiver.Messages);
@@ -196,7 +186,7 @@ public class ParseConsultasTests
     public void LicenseListenerOpensLoginForANewLicenceAndRestoresAKnownOne()
     {
         PlayerPrefs.SetString("PlayerName", "Bea");
-        ParseConsultas consultas = Start("Menu");
+        ParseConsultas consultas = Program.Run("Menu");
         consultas.LicenseListener("LIC-9");
         Engine.RunFrames(5);
         Assert.True(GameObject.Find("LoginButton").GetComponent<UIButton>().isEnabled);
@@ -205,7 +195,7 @@ public class ParseConsultasTests
         Assert.Contains("ActivateLoginMenu", GameReceiver.Messages);
 
         SaveRow(SignUp().ObjectId);
-        consultas = Start("SplashScreen");
+        consultas = Program.Run("SplashScreen");
         PlayerPrefs.DeleteAll();
         consultas.trucksQty = 3;
         consultas.housesQty = 2;
@@ -232,7 +222,7 @@ public class ParseConsultasTests
         Assert.Equal(0, consultas.trucksQty);
         Assert.Equal(0, consultas.housesQty);
 
-        consultas = Start("Menu");
+        consultas = Program.Run("Menu");
         consultas.SecureTruckQty();
         StringWriter output = new StringWriter();
         TextWriter console = Console.Out;
@@ -251,7 +241,7 @@ public class ParseConsultasTests
     public void LogoutLeavesNoCurrentUser()
     {
         SignUp();
-        Start("Menu").LogoutFromParse();
+        Program.Run("Menu").LogoutFromParse();
         Assert.Null(ParseUser.CurrentUser);
     }
 
@@ -260,10 +250,10 @@ public class ParseConsultasTests
     {
         ParseUser user = SignUp();
         ParseCloud.Offline = true;
-        Start("SplashScreen");
+        Program.Run("SplashScreen");
         Assert.True(PlayerPrefs.HasKey("ParseGetPendiente"));
 
-        ParseConsultas consultas = Start("Game");
+        ParseConsultas consultas = Program.Run("Game");
         Trigger(consultas, "create");
         Assert.True(PlayerPrefs.HasKey("ParseSavePendiente"));
 
