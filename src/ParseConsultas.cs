@@ -163,7 +163,7 @@ public class ParseConsultas : MonoBehaviour
                 {
                     PlayerPrefs.SetInt("truck" + t + "buyed", -1);
                     PlayerPrefs.DeleteKey("truck" + t + "km");
-                    if (!PlayerPrefs.HasKey("health" + t))
+                    if (PlayerPrefs.HasKey("health" + t))
                     {
                         PlayerPrefs.DeleteKey("health" + t);
                         PlayerPrefs.DeleteKey("fuel" + t);
@@ -387,11 +387,16 @@ public class ParseConsultas : MonoBehaviour
 
         IEnumerable<ParseObject> userData = workToDo.Result;
 
-        // The first row found is updated; with no row, Current is null and the assignments below
-        // fail.
+        // The first row found is updated; with no row, as after a failed first save, Current is
+        // null and a new row is made.
         var enumerator = userData.GetEnumerator();
         enumerator.MoveNext();
         var user = enumerator.Current;
+        if (user == null)
+        {
+            user = new ParseObject("UserData");
+            user["playerId"] = ((ParseObject)ParseUser.CurrentUser).ObjectId;
+        }
 
         user["name"] = PlayerPrefs.GetString("PlayerName");
         user["money"] = moneyToSave;
@@ -544,8 +549,20 @@ public class ParseConsultas : MonoBehaviour
         // type, selecting the new-player branch.
         if (enumerator.Current != null)
         {
-           // The restore copies the *InParse fields, which only hold cloud values if GetUserData
-           // filled them earlier.
+           // The restore copies the *InParse fields, so they are filled here from the row found.
+           ParseObject user = enumerator.Current;
+           nameInParse = user.Get<string>("name");
+           moneyInParse = user.Get<int>("money");
+           pointsInParse = user.Get<int>("points");
+           licenseInParse = user.Get<string>("license");
+           for (int t = 0; t < trucksQty; t++)
+           {
+               trucksInParse[t] = user.Get<int>("truck" + t);
+           }
+           for (int h = 0; h < housesQty; h++)
+           {
+               housesInParse[h] = user.Get<int>("house" + h);
+           }
            StartCoroutine(GetUserDataQuestion());
            print("Este usuario ha jugado antes");
         }
@@ -594,7 +611,7 @@ public IEnumerator GetUserDataQuestion()
         {
             PlayerPrefs.SetInt("truck" + t + "buyed", -1);
             PlayerPrefs.DeleteKey("truck" + t + "km");
-            if (!PlayerPrefs.HasKey("health" + t))
+            if (PlayerPrefs.HasKey("health" + t))
             {
                 PlayerPrefs.DeleteKey("health" + t);
                 PlayerPrefs.DeleteKey("fuel" + t);

@@ -179,7 +179,12 @@ public class ParseConsultasTests
         Assert.Equal(900, SavedRow()[2]);
 
         Trigger(consultas, "update");
-        Assert.Equal(new object[] { user.ObjectId, "Ana", 1500, 40, "LIC-4", -1, -1, -1, -1, -1 }, SavedRow());
+        object[] updated = { user.ObjectId, "Ana", 1500, 40, "LIC-4", -1, -1, -1, -1, -1 };
+        Assert.Equal(updated, SavedRow());
+
+        ParseCloud.Rows.Clear();
+        Trigger(consultas, "update");
+        Assert.Equal(updated, SavedRow());
     }
 
     [Fact]
@@ -194,14 +199,10 @@ public class ParseConsultasTests
         Assert.Equal(3, PlayerPrefs.GetInt("ManualTruckQty"));
         Assert.Contains("ActivateLoginMenu", GameReceiver.Messages);
 
-        SaveRow(SignUp().ObjectId);
-        consultas = Program.Run("SplashScreen");
-        PlayerPrefs.DeleteAll();
-        consultas.trucksQty = 3;
-        consultas.housesQty = 2;
-        consultas.LicenseListener("LIC-1");
+        SaveRow("other");
+        Report(consultas, "LIC-1");
         Engine.RunFrames(20);
-        Assert.Equal("Menu", Application.loadedLevelName);
+        Assert.Null(GameObject.Find("ParseConsultas"));
         Assert.Equal(900, PlayerPrefs.GetInt("money"));
         Assert.Equal("LIC-1", PlayerPrefs.GetString("license"));
         Assert.Equal("Ana", PlayerPrefs.GetString("PlayerName"));
