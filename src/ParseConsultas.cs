@@ -103,7 +103,7 @@ public class ParseConsultas : MonoBehaviour
     {
         print("Get User Data");
         var query = ParseObject.GetQuery("UserData")
-          .WhereEqualTo("playerId", ((ParseObject)ParseUser.CurrentUser).ObjectId);
+          .WhereEqualTo("playerId", ParseUser.CurrentUser.ObjectId);
 
         Task<IEnumerable<ParseObject>> workToDo = query.FindAsync();
         
@@ -201,7 +201,7 @@ public class ParseConsultas : MonoBehaviour
             // No cloud row exists for this player, so local PlayerPrefs become the first UserData
             // row instead of being overwritten.
             ParseObject userData = new ParseObject("UserData");
-            userData["playerId"] = ((ParseObject)ParseUser.CurrentUser).ObjectId;
+            userData["playerId"] = ParseUser.CurrentUser.ObjectId;
             userData["money"] = PlayerPrefs.GetInt("money");
             userData["points"] = PlayerPrefs.GetInt("points");
             userData["license"] = PlayerPrefs.GetString("license");
@@ -297,7 +297,7 @@ public class ParseConsultas : MonoBehaviour
     {
 
         ParseObject userData = new ParseObject("UserData");
-        userData["playerId"] = ((ParseObject)ParseUser.CurrentUser).ObjectId;
+        userData["playerId"] = ParseUser.CurrentUser.ObjectId;
         userData["name"] = PlayerPrefs.GetString("PlayerName");
         userData["money"] = moneyToSave;
         userData["points"] = pointsToSave;
@@ -366,7 +366,7 @@ public class ParseConsultas : MonoBehaviour
     {
 
         Task<IEnumerable<ParseObject>> workToDo = ParseObject.GetQuery("UserData")
-        .WhereEqualTo("playerId", ((ParseObject)ParseUser.CurrentUser).ObjectId)
+        .WhereEqualTo("playerId", ParseUser.CurrentUser.ObjectId)
         .FindAsync();
 
         wifiSprite.enabled = true;
@@ -395,7 +395,7 @@ public class ParseConsultas : MonoBehaviour
         if (user == null)
         {
             user = new ParseObject("UserData");
-            user["playerId"] = ((ParseObject)ParseUser.CurrentUser).ObjectId;
+            user["playerId"] = ParseUser.CurrentUser.ObjectId;
         }
 
         user["name"] = PlayerPrefs.GetString("PlayerName");
@@ -646,7 +646,7 @@ public void SetId()
     if (ParseUser.CurrentUser != null && Application.loadedLevelName=="Menu")
     {
         UILabel labelId = GameObject.Find("LabelId").GetComponent<UILabel>();
-        labelId.text = "User Id: " + ((ParseObject)ParseUser.CurrentUser).ObjectId;
+        labelId.text = "User Id: " + ParseUser.CurrentUser.ObjectId;
     }
     else if (Application.loadedLevelName=="Menu" && ParseUser.CurrentUser == null)
     {
