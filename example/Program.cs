@@ -101,11 +101,11 @@ public static class Program
         PlayerPrefs.DeleteAll();
         ParseConsultas splash = Run("SplashScreen");
         Console.WriteLine("money = " + PlayerPrefs.GetInt("money") + ", points = " + PlayerPrefs.GetInt("points") + ", license = " + PlayerPrefs.GetString("license") + ", PlayerName = " + PlayerPrefs.GetString("PlayerName"));
-        for (int t = 0; t < 3; t++)
+        for (int t = 0; t < splash.manualTruckQty; t++)
         {
             Console.WriteLine("truck" + t + ": buyed = " + PlayerPrefs.GetInt("truck" + t + "buyed") + ", km = " + PlayerPrefs.GetFloat("truck" + t + "km") + ", health = " + PlayerPrefs.GetInt("health" + t) + ", fuel = " + PlayerPrefs.GetFloat("fuel" + t) + ", spawn = " + PlayerPrefs.GetString("SpawnPointTruck" + t));
         }
-        for (int h = 0; h < 2; h++)
+        for (int h = 0; h < splash.manualHouseQty; h++)
         {
             Console.WriteLine("house" + h + " = " + PlayerPrefs.GetInt("house" + h));
         }
